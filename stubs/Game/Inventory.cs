@@ -266,10 +266,17 @@ public class InventoryGrid : MonoBehaviour
         return text;
     }
 
+    /// <summary>
+    /// The slot of a button, read from where it is drawn in the grid.
+    /// </summary>
     public Vector2i GetButtonPos(GameObject go)
     {
-        int index = m_elements.FindIndex(element => element.gameObject == go);
-        return index < 0 ? new Vector2i(-1, -1) : new Vector2i(index % m_inventory.GetWidth(), index / m_inventory.GetWidth());
+        InventoryElement element = m_elements.Find(each => each.gameObject == go);
+        if (element == null)
+            return new Vector2i(-1, -1);
+
+        Vector2 drawn = element.GetElementRectTransform().anchoredPosition;
+        return new Vector2i((int)Math.Round(drawn.x / m_elementSpace), (int)Math.Round(-drawn.y / m_elementSpace));
     }
 
     public Vector2i GetElementPos(InventoryElement element) => GetButtonPos(element.gameObject);
