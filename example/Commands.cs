@@ -10,8 +10,6 @@ using UnityEngine;
 /// </summary>
 internal static class Commands
 {
-    private const string SpecialEquipmentKey = "MyFirstMod_SpecialEquipment";
-
     internal static bool Run(string[] words, MonsterAI monster)
     {
         Player player = Player.m_localPlayer;
@@ -81,8 +79,7 @@ internal static class Commands
                 Localization.instance.SetLanguage(words[1]);
                 break;
             case "peer" when words.Length == 1:
-                Player peer = Game.SpawnPlayer(new Vector3(2f, 0f, 0f), false);
-                peer.GetComponent<ZNetView>().GetZDO().Set(SpecialEquipmentKey, player.GetComponent<ZNetView>().GetZDO().GetByteArray(SpecialEquipmentKey) ?? new byte[0]);
+                Game.SpawnPlayer(new Vector3(2f, 0f, 0f), false).gameObject.AddComponent<PeerClient>();
                 break;
             case "status" when words.Length == 1:
                 PrintStatus(player);
@@ -213,5 +210,22 @@ internal static class Commands
         foreach (TMP_Text label in grid.m_gridRoot.GetComponentsInChildren<TMP_Text>().Where(text => text.gameObject.name.StartsWith("MyFirstMod_")))
             Console.WriteLine($"label \"{label.text}\" at {label.rectTransform.anchoredPosition}");
         Console.WriteLine($"panel height={InventoryGui.instance.m_player.sizeDelta.y:F0}");
+    }
+}
+
+/// <summary>
+/// The peer's own client: it wears what the local player wears, so it writes the special-equipment
+/// bytes that the local player published into the peer's ZDO whenever they change.
+/// </summary>
+internal sealed class PeerClient : MonoBehaviour
+{
+    private const string SpecialEquipmentKey = "MyFirstMod_SpecialEquipment";
+
+    private void Update()
+    {
+        byte[] published = Player.m_localPlayer?.GetComponent<ZNetView>().GetZDO().GetByteArray(SpecialEquipmentKey);
+        ZDO zdo = GetComponent<ZNetView>().GetZDO();
+        if (published != null && published != zdo.GetByteArray(SpecialEquipmentKey))
+            zdo.Set(SpecialEquipmentKey, published);
     }
 }

@@ -491,7 +491,7 @@ namespace BetterBeginnings
         private static FieldInfo FindField(string typeName, string fieldName)
         {
             Type type = FindType(typeName);
-            const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+            const BindingFlags flags = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
             return type?.GetField(fieldName, flags);
         }
 

@@ -19,8 +19,8 @@ public class ObjectDB : MonoBehaviour
         StatusEffect wishbone = Effect(new StatusEffect(), "SE_Wishbone", 0f);
         StatusEffect belt = Effect(new StatusEffect(), "SE_BeltStrength", 0f);
         StatusEffect demister = Effect(new SE_Demister(), "SE_Demister", 0f);
-        StatusEffect lesserRage = Effect(new StatusEffect(), "SE_TrinketLesser", 10f);
-        StatusEffect greaterRage = Effect(new StatusEffect(), "SE_TrinketGreater", 15f);
+        StatusEffect lesserRage = Effect(new StatusEffect(), "SE_TrinketLesser", 60f);
+        StatusEffect greaterRage = Effect(new StatusEffect(), "SE_TrinketGreater", 90f);
 
         Weapon("Knife", "$item_knife", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Knives, 0.5f, 6f, 1f);
         Weapon("Sword", "$item_sword", ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Swords, 1f, 10f, 1f);
