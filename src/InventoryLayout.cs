@@ -452,6 +452,12 @@ namespace BetterBeginnings
                 independent?.Remove(item);
                 ForgetDemisterEquip(player, item);
                 GetActivatedAdrenalineTrinkets(player, false)?.Remove(item);
+                // As on the local path, the equip effect goes with the item, because the
+                // status-effect patch only adds effects for items still in the set.
+                if (item.m_shared?.m_equipStatusEffect != null)
+                {
+                    player.GetSEMan().RemoveStatusEffect(item.m_shared.m_equipStatusEffect, true);
+                }
             }
 
             RemoteNetworkItems.Remove(player);

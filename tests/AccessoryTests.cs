@@ -216,6 +216,9 @@ namespace BetterBeginnings.Tests
             Assert.True(peer.IsItemTypeEquiped(wishbone));
             Assert.Null(peer.m_utilityItem);
             Assert.Equal(0.8f, peer.GetEquipmentWeight(), 3);
+            peer.GetComponent<ZNetView>().GetZDO().Set(Key, State((0, "Demister")));
+            FrameLoop.RunFor(0.3f);
+            Assert.Equal(new[] { "MyFirstMod_SE_Demister_Slot1" }, Effects(peer));
 
             Func<bool> tracked = () => typeof(InventoryLayout).GetFields(BindingFlags.Static | BindingFlags.NonPublic)
                 .Select(field => field.GetValue(null)).OfType<IDictionary>()
