@@ -140,7 +140,7 @@ internal static class Commands
     private static void PrintStatus(Player player)
     {
         ZDO zdo = player.GetComponent<ZNetView>().GetZDO();
-        Console.WriteLine($"health={player.GetHealth():F1}/{player.GetMaxHealth():F0} virtual={Plugin_VirtualHealth():F1} zdoVirtual={zdo.GetFloat("MyFirstMod_VirtualHealth"):F1}");
+        Console.WriteLine($"health={player.GetHealth():F1}/{player.GetMaxHealth():F0} virtual={BetterBeginnings.VirtualHealthTracker.GetVirtualHealth():F1} zdoVirtual={zdo.GetFloat("MyFirstMod_VirtualHealth"):F1}");
         Console.WriteLine($"stamina={player.GetStamina():F1}/{player.m_maxStamina:F0} adrenaline={player.GetAdrenaline():F2}/{player.GetMaxAdrenaline():F2}");
         Console.WriteLine($"weight={player.GetInventory().GetTotalWeight():F1} max={player.GetMaxCarryWeight():F0} equipment={player.GetEquipmentWeight():F1} swimming={player.IsSwimming()} onGround={player.IsOnGround()}");
         Console.WriteLine($"hands: right={Name(player.m_rightItem)} left={Name(player.m_leftItem)} hidden={Name(player.m_hiddenRightItem)}/{Name(player.m_hiddenLeftItem)} triggers=[{string.Join(",", player.m_zanim.m_triggers)}]");
@@ -153,12 +153,6 @@ internal static class Commands
                 : effect.name));
             Console.WriteLine($"{(each == player ? "local" : "peer")} player effects: [{effects}]");
         }
-    }
-
-    private static float Plugin_VirtualHealth()
-    {
-        return (float)typeof(BetterBeginnings.Plugin).Assembly.GetType("BetterBeginnings.VirtualHealthTracker")
-            .GetMethod("GetVirtualHealth", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic).Invoke(null, null);
     }
 
     private static string Name(ItemDrop.ItemData item) => item?.m_dropPrefab.name ?? "-";

@@ -59,53 +59,34 @@ public class Humanoid : Character
         switch (item.m_shared.m_itemType)
         {
             case ItemDrop.ItemData.ItemType.OneHandedWeapon:
-                if (m_rightItem != null)
-                    UnequipItem(m_rightItem, false);
-                m_rightItem = item;
+                m_rightItem = Replace(m_rightItem, item);
                 break;
             case ItemDrop.ItemData.ItemType.TwoHandedWeapon:
-                if (m_rightItem != null)
-                    UnequipItem(m_rightItem, false);
-                if (m_leftItem != null)
-                    UnequipItem(m_leftItem, false);
-                m_rightItem = item;
+                m_leftItem = Replace(m_leftItem, null);
+                m_rightItem = Replace(m_rightItem, item);
                 break;
             case ItemDrop.ItemData.ItemType.Shield:
                 if (m_rightItem?.m_shared.m_itemType == ItemDrop.ItemData.ItemType.TwoHandedWeapon)
-                    UnequipItem(m_rightItem, false);
-                if (m_leftItem != null)
-                    UnequipItem(m_leftItem, false);
-                m_leftItem = item;
+                    m_rightItem = Replace(m_rightItem, null);
+                m_leftItem = Replace(m_leftItem, item);
                 break;
             case ItemDrop.ItemData.ItemType.Helmet:
-                if (m_helmetItem != null)
-                    UnequipItem(m_helmetItem, false);
-                m_helmetItem = item;
+                m_helmetItem = Replace(m_helmetItem, item);
                 break;
             case ItemDrop.ItemData.ItemType.Chest:
-                if (m_chestItem != null)
-                    UnequipItem(m_chestItem, false);
-                m_chestItem = item;
+                m_chestItem = Replace(m_chestItem, item);
                 break;
             case ItemDrop.ItemData.ItemType.Legs:
-                if (m_legItem != null)
-                    UnequipItem(m_legItem, false);
-                m_legItem = item;
+                m_legItem = Replace(m_legItem, item);
                 break;
             case ItemDrop.ItemData.ItemType.Shoulder:
-                if (m_shoulderItem != null)
-                    UnequipItem(m_shoulderItem, false);
-                m_shoulderItem = item;
+                m_shoulderItem = Replace(m_shoulderItem, item);
                 break;
             case ItemDrop.ItemData.ItemType.Utility:
-                if (m_utilityItem != null)
-                    UnequipItem(m_utilityItem, false);
-                m_utilityItem = item;
+                m_utilityItem = Replace(m_utilityItem, item);
                 break;
             case ItemDrop.ItemData.ItemType.Trinket:
-                if (m_trinketItem != null)
-                    UnequipItem(m_trinketItem, false);
-                m_trinketItem = item;
+                m_trinketItem = Replace(m_trinketItem, item);
                 break;
             default:
                 return false;
@@ -116,6 +97,16 @@ public class Humanoid : Character
         if (triggerEquipEffects)
             TriggerEquipEffect(item);
         return true;
+    }
+
+    /// <summary>
+    /// Takes off what is worn in a place and gives what goes there instead.
+    /// </summary>
+    private ItemDrop.ItemData Replace(ItemDrop.ItemData worn, ItemDrop.ItemData item)
+    {
+        if (worn != null)
+            UnequipItem(worn, false);
+        return item;
     }
 
     public void UnequipItem(ItemDrop.ItemData item, bool triggerEquipEffects = true)
