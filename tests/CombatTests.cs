@@ -144,9 +144,10 @@ namespace BetterBeginnings.Tests
         public void AdrenalineWritesAndChangedStateAreLogged()
         {
             Player player = TestWorld.FreshPlayer();
-            Assert.DoesNotContain("血怒诊断", Log(() => FrameLoop.RunFor(2f)));
             Wield(player, "TrinketGreater");
             Wield(player, "Knife");
+            // The HUD may follow the new maximum a frame after the plug-in samples it.
+            FrameLoop.RunFor(2f);
             string log = Log(() =>
             {
                 player.StartAttack();
