@@ -169,8 +169,6 @@ namespace BepInEx.Configuration
             }
         }
 
-        public string ConfigFilePath => _path;
-
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
         {
             var entry = new ConfigEntry<T> { Section = section, Key = key, Description = configDescription, DefaultValue = defaultValue };

@@ -355,8 +355,6 @@ public class InventoryGui : MonoBehaviour
             UpdateInventory(Player.m_localPlayer);
     }
 
-    public bool IsVisible() => m_visible;
-
     public void Show()
     {
         m_visible = true;

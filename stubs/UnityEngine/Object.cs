@@ -92,10 +92,6 @@ namespace UnityEngine
         private readonly List<Component> _components = new List<Component>();
         private bool _active = true;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -265,7 +261,6 @@ namespace UnityEngine
         public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
-        public static int frameCount { get; internal set; }
     }
 
     /// <summary>
@@ -281,7 +276,6 @@ namespace UnityEngine
             Time.deltaTime = deltaTime;
             Time.unscaledDeltaTime = deltaTime;
             Time.time += deltaTime;
-            Time.frameCount++;
             Send("Update");
             Send("LateUpdate");
         }
