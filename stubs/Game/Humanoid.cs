@@ -45,7 +45,7 @@ public class Humanoid : Character
     public Inventory GetInventory() => m_inventory;
     public VisEquipment GetVisEquipment() => m_visEquipment;
 
-    private IEnumerable<ItemDrop.ItemData> GetNativeEquipment()
+    protected IEnumerable<ItemDrop.ItemData> GetNativeEquipment()
     {
         return new[] { m_rightItem, m_leftItem, m_helmetItem, m_chestItem, m_legItem, m_shoulderItem, m_utilityItem, m_trinketItem }
             .Where(item => item != null);

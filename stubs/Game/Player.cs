@@ -119,8 +119,7 @@ public class Player : Humanoid
     /// </summary>
     public void UpdateModifiers()
     {
-        ItemDrop.ItemData[] worn = new[] { m_rightItem, m_leftItem, m_helmetItem, m_chestItem, m_legItem, m_shoulderItem, m_utilityItem, m_trinketItem }
-            .Where(item => item != null).ToArray();
+        ItemDrop.ItemData[] worn = GetNativeEquipment().ToArray();
         for (int index = 0; index < s_equipmentModifierSourceFields.Length; index++)
             m_equipmentModifierValues[index] = worn.Sum(item => (float)s_equipmentModifierSourceFields[index].GetValue(item.m_shared));
         m_equipmentModifierValues[10] = m_trinketItem?.m_shared.m_maxAdrenaline ?? 0f;
@@ -248,11 +247,8 @@ public class Player : Humanoid
     /// </summary>
     private void OnInventoryChanged()
     {
-        foreach (ItemDrop.ItemData item in new[] { m_rightItem, m_leftItem, m_helmetItem, m_chestItem, m_legItem, m_shoulderItem, m_utilityItem, m_trinketItem })
-        {
-            if (item != null && !m_inventory.ContainsItem(item))
-                UnequipItem(item, false);
-        }
+        foreach (ItemDrop.ItemData item in GetNativeEquipment().Where(item => !m_inventory.ContainsItem(item)).ToList())
+            UnequipItem(item, false);
     }
 
     /// <summary>
