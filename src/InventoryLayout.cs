@@ -948,11 +948,13 @@ namespace BetterBeginnings
                 }
             }
 
-            // Effects no longer running are removed from both maps, so the maps do not keep
-            // removed effects.
+            // Effects no longer running on any player are removed from both maps, so the maps do
+            // not keep removed effects and keep other players' entries.
+            HashSet<StatusEffect> runningEffects = new HashSet<StatusEffect>(Player.GetAllPlayers()
+                .SelectMany(player => player.GetSEMan().GetStatusEffects()));
             foreach (SE_Demister staleEffect in DemisterDesiredRanges.Keys.ToList())
             {
-                if (!activeEffects.Contains(staleEffect))
+                if (!activeEffects.Contains(staleEffect) && !runningEffects.Contains(staleEffect))
                 {
                     DemisterDesiredRanges.Remove(staleEffect);
                     DemisterAppliedRanges.Remove(staleEffect);
@@ -1667,7 +1669,8 @@ namespace BetterBeginnings
         /// <summary>
         /// This runs once per inventory instance until OnSpawned resets it. It moves items stored
         /// in row 1 by the older layout into the current dedicated row, then fixes items whose
-        /// category does not match their slot.
+        /// category does not match their slot. An inventory whose dedicated row already holds an
+        /// item of its slot's category uses the current layout, and its row 1 stays ordinary.
         /// </summary>
         private static void ReconcileSpecialSlots(Inventory inventory)
         {
@@ -1678,7 +1681,10 @@ namespace BetterBeginnings
 
             _reconciledInventory = inventory;
             int dedicatedRow = GetDedicatedStorageRow(inventory);
-            if (dedicatedRow > LegacyDedicatedStorageRow)
+            bool currentLayout = inventory.GetAllItems().Any(item => item != null &&
+                ((IsArmorSlot(item.m_gridPos.x, item.m_gridPos.y) && IsArmorClothing(item)) ||
+                (IsAccessorySlot(item.m_gridPos.x, item.m_gridPos.y) && IsAccessoryItem(item))));
+            if (dedicatedRow > LegacyDedicatedStorageRow && !currentLayout)
             {
                 for (int column = 0; column < inventory.GetWidth(); column++)
                 {

@@ -283,7 +283,8 @@ namespace BetterBeginnings.Tests
 
         /// <summary>
         /// J14: on spawn, armour and accessories left in the old row 1 move to the dedicated row
-        /// and are worn, and an item that does not belong in a special slot goes to the bag.
+        /// and are worn, and an item that does not belong in a special slot goes to the bag. Once
+        /// the dedicated row is in use, a spare helmet kept in row 1 stays there on a later spawn.
         /// </summary>
         [Fact]
         public void SpawnMovesTheOldRowAndMisplacedItems()
@@ -304,6 +305,14 @@ namespace BetterBeginnings.Tests
             Assert.True(player.IsItemEquiped(helmet));
             Assert.True(player.IsItemEquiped(wishbone));
             Assert.True(sword.m_gridPos.y < 4);
+
+            ItemDrop.ItemData spare = TestWorld.Give(player, "Helmet");
+            Drag(spare.m_gridPos.x, spare.m_gridPos.y, 0, 1);
+            player.OnSpawned(false);
+            FrameLoop.RunFrame();
+            Assert.Equal(new Vector2i(0, 1), spare.m_gridPos);
+            Assert.Equal(new Vector2i(0, 4), helmet.m_gridPos);
+            Assert.True(player.IsItemEquiped(helmet));
         }
     }
 }
