@@ -186,8 +186,7 @@ namespace BetterBeginnings
     {
         private static MethodBase TargetMethod()
         {
-            MethodInfo method = AccessTools.Method(typeof(Player), nameof(Player.AddAdrenaline), new[] { typeof(float) });
-            return method;
+            return AccessTools.Method(typeof(Player), nameof(Player.AddAdrenaline), new[] { typeof(float) });
         }
 
         /// <summary>

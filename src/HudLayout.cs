@@ -152,7 +152,6 @@ namespace BetterBeginnings
             // Re-measures after the copies so the logged health rect reflects them.
             Canvas.ForceUpdateCanvases();
             Rect beforeHealthRect = RectInParent(healthRect, healthPanel);
-            Rect beforeStaminaRect = RectInParent(staminaRect, healthPanel);
             PositionStaminaBesideHealth(healthRect, staminaRect, healthPanel);
             Rect laidOutStaminaRect = RectInParent(staminaRect, healthPanel);
             // Runs after positioning, because the group shift is derived from the stamina bar's

@@ -659,7 +659,7 @@ namespace BetterBeginnings
                 return false;
             }
 
-            if (TryFindOrdinaryEmptySlot(inventory, true, out Vector2i emptyPosition))
+            if (TryFindOrdinaryEmptySlot(inventory, true, out _))
             {
                 return true;
             }
@@ -2220,7 +2220,7 @@ namespace BetterBeginnings
                 {
                     // Using a worn accessory in its slot moves it out to an ordinary slot or drops
                     // it, rather than only unequipping it.
-                    if ((GetIndependentEquippedItems(__instance, false)?.Contains(item) == true || item.m_equipped))
+                    if (GetIndependentEquippedItems(__instance, false)?.Contains(item) == true || item.m_equipped)
                     {
                         ManuallyDisabledSpecialItems.Add(item);
                         StoreOrDropReplacedItem(inventory, item);
@@ -2775,13 +2775,11 @@ namespace BetterBeginnings
                     return;
                 }
 
-                object rawVelocity = DemisterBallVelocityField.GetValue(__instance);
-                if (!(rawVelocity is Vector3))
+                if (!(DemisterBallVelocityField.GetValue(__instance) is Vector3 velocity))
                 {
                     return;
                 }
 
-                Vector3 velocity = (Vector3)rawVelocity;
                 float time = Time.time;
                 Vector3 impulse;
                 // Each slot drifts with its own sine pattern so the balls wander apart. The result
@@ -3296,8 +3294,7 @@ namespace BetterBeginnings
                     _logger.LogInfo("物品栏布局补丁已命中玩家 InventoryGrid.UpdateGui。将插入两行专用槽，并保留原版普通槽位行数。");
                     _diagnosticLogged = true;
                 }
-                object inventory = InventoryField?.GetValue(__instance);
-                Inventory playerInventory = inventory as Inventory;
+                Inventory playerInventory = InventoryField?.GetValue(__instance) as Inventory;
                 bool isPlayerInventory = IsPlayerInventory(playerInventory);
                 int heightToUse = GetLayoutHeight(playerInventory);
 

@@ -17,7 +17,7 @@ namespace BetterBeginnings
         private static bool HaveAttackStamina(Character character, float amount)
         {
             if (character == Player.m_localPlayer)
-                return (float)character.GetStamina() > 0f;
+                return character.GetStamina() > 0f;
 
             return character.HaveStamina(amount);
         }
