@@ -393,9 +393,9 @@ namespace BetterBeginnings
                     return;
                 }
 
-                GameObject visibleHealthObject = new GameObject("VirtualHealth", typeof(RectTransform), typeof(Image));
-                visibleHealthObject.transform.SetParent(healthRoot, false);
-                _virtualHealthImage = visibleHealthObject.GetComponent<Image>();
+                GameObject virtualHealthObject = new GameObject("VirtualHealth", typeof(RectTransform), typeof(Image));
+                virtualHealthObject.transform.SetParent(healthRoot, false);
+                _virtualHealthImage = virtualHealthObject.GetComponent<Image>();
                 CopyImage(sourceImage, _virtualHealthImage, false);
                 // The sprite is copied without its colour so the overlay gets its own tint.
                 // raycastTarget is off so it never intercepts pointer input.
@@ -593,10 +593,10 @@ namespace BetterBeginnings
                 return "missing";
             }
 
-            RectTransform bgFill = bar.transform.Find("bar") as RectTransform;
+            RectTransform fill = bar.transform.Find("bar") as RectTransform;
             return $"value={GuiBarValueField?.GetValue(bar)}, max={GuiBarMaxValueField?.GetValue(bar)}, " +
                 $"smooth={GuiBarSmoothValueField?.GetValue(bar)}, width={GuiBarWidthField?.GetValue(bar)}, " +
-                $"fill={DescribeRect(bgFill)}";
+                $"fill={DescribeRect(fill)}";
         }
 
         [HarmonyPatch]

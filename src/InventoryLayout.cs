@@ -103,7 +103,7 @@ namespace BetterBeginnings
         private static ManualLogSource _logger;
         private static bool _diagnosticLogged;
         private static TMP_Text _armorLabel;
-        private static TMP_Text _amuletLabel;
+        private static TMP_Text _accessoryLabel;
         private static bool _languageChangeRegistered;
         private static Inventory _reconciledInventory;
         private static ObjectDB DemisterStatusEffectDatabase;
@@ -175,9 +175,9 @@ namespace BetterBeginnings
                 _armorLabel.text = GetEquipmentLabel("Armor & Clothing", "护甲服饰");
             }
 
-            if (_amuletLabel != null)
+            if (_accessoryLabel != null)
             {
-                _amuletLabel.text = GetEquipmentLabel("Accessories", "饰品护符");
+                _accessoryLabel.text = GetEquipmentLabel("Accessories", "饰品护符");
             }
         }
 
@@ -1706,14 +1706,14 @@ namespace BetterBeginnings
             // A copy is iterated because moving and dropping change the inventory's item list.
             foreach (ItemDrop.ItemData item in new List<ItemDrop.ItemData>(inventory.GetAllItems()))
             {
-                bool previousSlot = item != null && IsArmorSlot(item.m_gridPos.x, item.m_gridPos.y);
+                bool armorSlot = item != null && IsArmorSlot(item.m_gridPos.x, item.m_gridPos.y);
                 bool accessorySlot = item != null && IsAccessorySlot(item.m_gridPos.x, item.m_gridPos.y);
-                if (item == null || !(previousSlot || accessorySlot))
+                if (item == null || !(armorSlot || accessorySlot))
                 {
                     continue;
                 }
 
-                if ((previousSlot && IsArmorClothing(item)) || (accessorySlot && IsAccessoryItem(item)))
+                if ((armorSlot && IsArmorClothing(item)) || (accessorySlot && IsAccessoryItem(item)))
                 {
                     continue;
                 }
@@ -1723,7 +1723,7 @@ namespace BetterBeginnings
                 // A misplaced armour or accessory item first tries an empty slot of its own
                 // category. Otherwise it goes to an ordinary slot searched from the bottom up, and
                 // is dropped as a last resort.
-                if (previousSlot && IsAccessoryItem(item))
+                if (armorSlot && IsAccessoryItem(item))
                 {
                     foundSpecialSlot = TryFindSpecialEmptySlot(inventory, AccessoryFirstColumn, AccessorySlotCount,
                         out specialTarget);
@@ -2944,7 +2944,7 @@ namespace BetterBeginnings
                 activatedItems?.RemoveWhere(item => item?.m_shared?.m_fullAdrenalineSE == null ||
                     !__instance.GetSEMan().HaveStatusEffect(item.m_shared.m_fullAdrenalineSE));
                 ItemDrop.ItemData selectedTrinket = null;
-                bool fullOutputIsPreserved = false;
+                bool hasFullAdrenalineTrinket = false;
                 for (int column = AccessoryFirstColumn;
                     column < AccessoryFirstColumn + AccessorySlotCount && column < inventory.GetWidth(); column++)
                 {
@@ -2955,7 +2955,7 @@ namespace BetterBeginnings
                         continue;
                     }
 
-                    fullOutputIsPreserved = true;
+                    hasFullAdrenalineTrinket = true;
                     // The first trinket by column that has not yet fired is selected, and later
                     // ones wait for a later fill. An empty or missing activated set means no
                     // trinket has fired yet.
@@ -2967,7 +2967,7 @@ namespace BetterBeginnings
 
                 // When every equipped trinket has already fired, the postfix refills the bar after
                 // vanilla empties it, so the unused fill is kept rather than lost.
-                __state.PreserveFullAdrenaline = fullOutputIsPreserved && selectedTrinket == null;
+                __state.PreserveFullAdrenaline = hasFullAdrenalineTrinket && selectedTrinket == null;
                 if (selectedTrinket != null)
                 {
                     __state.SelectedTrinket = selectedTrinket;
@@ -3367,10 +3367,10 @@ namespace BetterBeginnings
                 Vector2 origin = templateRect.anchoredPosition;
                 _armorLabel = EnsureLabel(_armorLabel,
                     GetEquipmentLabel("Armor & Clothing", "护甲服饰"), gridRoot, template);
-                _amuletLabel = EnsureLabel(_amuletLabel,
+                _accessoryLabel = EnsureLabel(_accessoryLabel,
                     GetEquipmentLabel("Accessories", "饰品护符"), gridRoot, template);
                 PositionLabel(_armorLabel, templateRect, origin, elementSpace, 1);
-                PositionLabel(_amuletLabel, templateRect, origin, elementSpace, 2);
+                PositionLabel(_accessoryLabel, templateRect, origin, elementSpace, 2);
             }
 
             /// <summary>

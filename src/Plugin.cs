@@ -57,8 +57,8 @@ namespace BetterBeginnings
             _layoutTimer = 0f;
 
             Type hudType = AppDomain.CurrentDomain.GetAssemblies()
-                .Select(item => item.GetType("Hud"))
-                .FirstOrDefault(value => value != null);
+                .Select(assembly => assembly.GetType("Hud"))
+                .FirstOrDefault(type => type != null);
             Component nextHud = hudType == null ? null : UnityEngine.Object.FindFirstObjectByType(hudType) as Component;
             if (nextHud == null)
             {
