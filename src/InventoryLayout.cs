@@ -106,8 +106,8 @@ namespace BetterBeginnings
         private static TMP_Text _accessoryLabel;
         private static bool _languageChangeRegistered;
         private static Inventory _reconciledInventory;
-        private static ObjectDB DemisterStatusEffectDatabase;
-        private static Player PendingDeathLoadoutPlayer;
+        private static ObjectDB _demisterStatusEffectDatabase;
+        private static Player _pendingDeathLoadoutPlayer;
         private static bool _restoringDeathLoadout;
         private static float _deathLoadoutRetryTimer;
         private const string NetworkSpecialEquipmentKey = "MyFirstMod_SpecialEquipment";
@@ -1308,7 +1308,7 @@ namespace BetterBeginnings
         private static void CaptureDeathLoadout(Player player)
         {
             PendingDeathLoadout.Clear();
-            PendingDeathLoadoutPlayer = null;
+            _pendingDeathLoadoutPlayer = null;
             _deathLoadoutRetryTimer = 0f;
             if (player == null || !IsPlayerInventory(player.GetInventory()))
             {
@@ -1342,7 +1342,7 @@ namespace BetterBeginnings
             if (capturedItems.Count > 0)
             {
                 PendingDeathLoadout.AddRange(capturedItems);
-                PendingDeathLoadoutPlayer = player;
+                _pendingDeathLoadoutPlayer = player;
             }
         }
 
@@ -1385,7 +1385,7 @@ namespace BetterBeginnings
                 return;
             }
 
-            PendingDeathLoadoutPlayer = player;
+            _pendingDeathLoadoutPlayer = player;
             _restoringDeathLoadout = true;
             try
             {
@@ -1434,7 +1434,7 @@ namespace BetterBeginnings
                 if (complete)
                 {
                     PendingDeathLoadout.Clear();
-                    PendingDeathLoadoutPlayer = null;
+                    _pendingDeathLoadoutPlayer = null;
                 }
             }
             finally
@@ -2667,7 +2667,7 @@ namespace BetterBeginnings
             /// </summary>
             private static void Postfix(ObjectDB __instance)
             {
-                if (ReferenceEquals(DemisterStatusEffectDatabase, __instance) &&
+                if (ReferenceEquals(_demisterStatusEffectDatabase, __instance) &&
                     DemisterStatusEffects.All(effect => effect != null && __instance.m_StatusEffects.Contains(effect)))
                 {
                     return;
@@ -2717,7 +2717,7 @@ namespace BetterBeginnings
                     DemisterStatusEffects[slot] = effect;
                 }
 
-                DemisterStatusEffectDatabase = __instance;
+                _demisterStatusEffectDatabase = __instance;
                 _logger?.LogInfo("已注册 4 个冥火之光专用状态效果。");
             }
         }
