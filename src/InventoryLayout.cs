@@ -55,7 +55,7 @@ namespace BetterBeginnings
         private static readonly Dictionary<Humanoid, HashSet<ItemDrop.ItemData>> ActivatedAdrenalineTrinkets =
             new Dictionary<Humanoid, HashSet<ItemDrop.ItemData>>();
         private static readonly HashSet<ItemDrop.ItemData> ManuallyDisabledSpecialItems = new HashSet<ItemDrop.ItemData>();
-        private static readonly StatusEffect[] DemisterStatusEffects = new StatusEffect[4];
+        private static readonly StatusEffect[] DemisterStatusEffects = new StatusEffect[AccessorySlotCount];
         private static readonly FieldInfo StatusEffectNameHashField = FindField("StatusEffect", "m_nameHash");
         private static readonly FieldInfo DemisterBallVelocityField = FindField("SE_Demister", "m_ballVel");
         private static readonly FieldInfo DemisterBallInstanceField = FindField("SE_Demister", "m_ballInstance");
